@@ -17,6 +17,7 @@ using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 using Registry = EvteTo.ViewClient.Utilities.Registry;
+using ProductInstallationCollection = System.Collections.Generic.IEnumerable<Microsoft.Deployment.WindowsInstaller.ProductInstallation>;
 
 namespace EvteTo.ViewClient.ViewModels
 {
@@ -1008,7 +1009,7 @@ namespace EvteTo.ViewClient.ViewModels
                     // bundle, and so that ApplyComplete can repair it from its cache if this
                     // upgrade is cancelled.
                     relatedBundleId = e.ProductCode;
-                    installButtonText = Resources.Upgrade;
+                    InstallButtonText = Resources.Upgrade;
                     if (ChangeToDefaultInstallPathRequired(e.Version))
                     {
                         ChangeToDefaultInstallPath();
@@ -1171,7 +1172,7 @@ namespace EvteTo.ViewClient.ViewModels
                             // state. The cast from PackageState to RequestState relies on the two
                             // enums sharing values. The choice is then written to the registry so
                             // a later run can restore it; on uninstall the value is deleted.
-                            e.State = package.State;
+                            e.State = (RequestState)package.State;
                         }
                         if (ViewClientBA.Model.RequestedAction == LaunchAction.Install)
                         {
@@ -1188,7 +1189,7 @@ namespace EvteTo.ViewClient.ViewModels
                     {
                         if (!TeamsRedirSelected)
                         {
-                            e.State = package.State;
+                            e.State = (RequestState)package.State;
                         }
                         if (ViewClientBA.Model.RequestedAction == LaunchAction.Install)
                         {
@@ -1210,35 +1211,35 @@ namespace EvteTo.ViewClient.ViewModels
                         // request from Burn is left alone.
                         if (e.State == RequestState.None && !installThinprint)
                         {
-                            e.State = package.State;
+                            e.State = (RequestState)package.State;
                         }
                     }
                     else if (e.PackageId == "ScannerRedirx64")
                     {
                         if (e.State == RequestState.None && !installScanner)
                         {
-                            e.State = package.State;
+                            e.State = (RequestState)package.State;
                         }
                     }
                     else if (e.PackageId == "VMwScannerRedirx64")
                     {
                         if (e.State == RequestState.None && !installVmwScannerRedir)
                         {
-                            e.State = package.State;
+                            e.State = (RequestState)package.State;
                         }
                     }
                     else if (e.PackageId == "FolderRedirectionx64")
                     {
                         if (e.State == RequestState.None && !installFolderRedirection)
                         {
-                            e.State = package.State;
+                            e.State = (RequestState)package.State;
                         }
                     }
                     else if (e.PackageId == "SerialPortx64")
                     {
                         if (e.State == RequestState.None && !installSerialPort)
                         {
-                            e.State = package.State;
+                            e.State = (RequestState)package.State;
                         }
                     }
                     else if (e.State == RequestState.Absent)
