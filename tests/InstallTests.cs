@@ -56,6 +56,25 @@ namespace ViewClient.Tests
             }
         }
 
+        internal static void Customize()
+        {
+            ViewClientBA.InstallViewModel.CustomizeInstallCommand.Execute(null);
+            LogState();
+            ViewClientBA.LogMessage("logo " + ViewClientBA.InstallViewModel.LogoEnabled + ", custom " + ViewClientBA.InstallViewModel.CustomEnabled, "test");
+        }
+
+        [Fact]
+        public void CustomizeLeavesTheWelcomePageForTheOptions()
+        {
+            using (Machine machine = new Machine())
+            {
+                RunResult run = machine.Run("OnDetectBegin", Customize, "/quiet");
+
+                Assert.Contains("test: state Absent, action Install", run.Log);
+                Assert.Contains("test: logo False, custom True", run.Log);
+            }
+        }
+
         [Fact]
         public void RepairingAnAbsentBundleFailsWithoutPlanning()
         {

@@ -41,7 +41,7 @@ namespace Burn
         private readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
         private readonly StringBuilder log = new StringBuilder();
         private readonly Dictionary<string, PackageState> packageStates = new Dictionary<string, PackageState>();
-        private readonly Dictionary<string, Version> relatedBundles = new Dictionary<string, Version>();
+        private readonly List<string> relatedBundles = new List<string>();
         private readonly Dictionary<string, RequestState> requested = new Dictionary<string, RequestState>();
         private readonly string bundlePath;
         private string[] heldPackages = new string[0];
@@ -288,7 +288,7 @@ namespace Burn
                     break;
                 }
                 Version relatedVersion = related.Value.Item1;
-                relatedBundles[related.Key] = relatedVersion;
+                relatedBundles.Add(related.Key);
                 RelatedOperation operation = relatedVersion < version ? RelatedOperation.MajorUpgrade
                     : relatedVersion > version ? RelatedOperation.Downgrade : RelatedOperation.None;
                 if (Call("OnDetectRelatedBundle", () => application.OnDetectRelatedBundle(related.Key, RelationType.Upgrade, "", true, VersionToLong(relatedVersion), operation)) == Result.Cancel)
@@ -339,7 +339,7 @@ namespace Burn
             {
                 status = E_USERCANCEL;
             }
-            foreach (string related in relatedBundles.Keys)
+            foreach (string related in relatedBundles)
             {
                 // An install replaces the bundles it upgrades; other actions leave them alone.
                 RequestState state = action == LaunchAction.Install ? RequestState.Absent : RequestState.None;
@@ -472,11 +472,7 @@ namespace Burn
             foreach (XElement property in data?.Elements("MsiProperty") ?? Enumerable.Empty<XElement>())
             {
                 string name = (string)property.Attribute("Name");
-                object value;
-                lock (variables)
-                {
-                    PackageProperties[package + "/" + name] = variables.TryGetValue(name, out value) ? value.ToString() : "";
-                }
+                PackageProperties[package + "/" + name] = FindVariable(name)?.ToString() ?? "";
             }
             int code = (int?)data?.Attribute("ExitCode") ?? 0;
             int status = code == 0 || code == ERROR_SUCCESS_REBOOT_REQUIRED ? S_OK : unchecked((int)0x80070000) | code;
@@ -504,7 +500,7 @@ namespace Burn
         {
             using (RegistryKey uninstall = OpenUninstallKey())
             {
-                foreach (string related in relatedBundles.Keys.Where(Removes))
+                foreach (string related in relatedBundles.Where(Removes))
                 {
                     uninstall.DeleteSubKeyTree(related, false);
                 }
@@ -535,40 +531,37 @@ namespace Burn
             pcPackages = packages.Count;
         }
 
+        private object FindVariable(string name)
+        {
+            lock (variables)
+            {
+                object value;
+                return variables.TryGetValue(name, out value) ? value : null;
+            }
+        }
+
         public int GetVariableNumeric(string wzVariable, out long pllValue)
         {
             pllValue = 0;
-            object value;
-            lock (variables)
+            object value = FindVariable(wzVariable);
+            if (value == null)
             {
-                if (!variables.TryGetValue(wzVariable, out value))
-                {
-                    return E_NOTFOUND;
-                }
+                return E_NOTFOUND;
             }
-            if (value is Version)
+            if (value is string)
             {
-                pllValue = VersionToLong((Version)value);
-                return S_OK;
+                return long.TryParse((string)value, out pllValue) ? S_OK : E_INVALIDARG;
             }
-            return value is long ? Assign(out pllValue, (long)value) : long.TryParse((string)value, out pllValue) ? S_OK : E_INVALIDARG;
-        }
-
-        private static int Assign(out long target, long value)
-        {
-            target = value;
+            pllValue = value is Version ? VersionToLong((Version)value) : (long)value;
             return S_OK;
         }
 
         public int GetVariableString(string wzVariable, IntPtr wzValue, ref int pcchValue)
         {
-            object value;
-            lock (variables)
+            object value = FindVariable(wzVariable);
+            if (value == null)
             {
-                if (!variables.TryGetValue(wzVariable, out value))
-                {
-                    return E_NOTFOUND;
-                }
+                return E_NOTFOUND;
             }
             string text = value.ToString();
             // Too short a buffer gets the size the text needs, its terminator included.
@@ -585,26 +578,23 @@ namespace Burn
         public int GetVariableVersion(string wzVariable, out long pqwValue)
         {
             pqwValue = 0;
-            object value;
-            lock (variables)
+            object value = FindVariable(wzVariable);
+            if (value == null)
             {
-                if (!variables.TryGetValue(wzVariable, out value))
-                {
-                    return E_NOTFOUND;
-                }
+                return E_NOTFOUND;
             }
-            Version parsed;
             if (value is long)
             {
                 pqwValue = (long)value;
                 return S_OK;
             }
-            if (value is Version || Version.TryParse(value.ToString().TrimStart('v'), out parsed))
+            Version parsed = value as Version;
+            if (parsed == null && !Version.TryParse(value.ToString().TrimStart('v'), out parsed))
             {
-                pqwValue = VersionToLong(value as Version ?? Version.Parse(value.ToString().TrimStart('v')));
-                return S_OK;
+                return E_INVALIDARG;
             }
-            return E_INVALIDARG;
+            pqwValue = VersionToLong(parsed);
+            return S_OK;
         }
 
         public void SetVariableNumeric(string wzVariable, long llValue)
