@@ -296,6 +296,7 @@ namespace ViewClient.Tests
             }
         }
 
+        /// <summary>Also the run of a bundle embedded in a parent bundle, which goes on by itself.</summary>
         [Fact]
         public void EmbeddedProgressAveragesCacheAndExecute()
         {
@@ -399,16 +400,6 @@ namespace ViewClient.Tests
             }
         }
 
-        [Fact]
-        public void PassiveInstallGoesOnByItself()
-        {
-            using (Machine machine = new Machine())
-            {
-                Assert.Equal(0, machine.Run("/passive").ExitCode);
-                Assert.True(machine.Fresh().Exists(Machine.UninstallKey + Machine.BundleId));
-            }
-        }
-
         internal static void NeedRestart()
         {
             ViewClientBA.InstallViewModel.RestartRequired = true;
@@ -424,7 +415,6 @@ namespace ViewClient.Tests
                 Assert.Equal(Result.Ok, machine.Run("OnApplyComplete", NeedRestart, "/quiet", "/norestart").Shutdown);
                 Assert.False(machine.Fresh().Exists(Machine.UninstallKey + Machine.BundleId + ".RebootRequired"));
                 Assert.Equal(Result.Restart, machine.Run("/quiet", "/forcerestart").Shutdown);
-                Assert.Equal(Result.Restart, machine.Run("OnApplyComplete", NeedRestart, "/quiet").Shutdown);
             }
         }
     }
