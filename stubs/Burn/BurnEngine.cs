@@ -139,7 +139,6 @@ namespace Burn
                 ApplicationBase = directory,
                 ConfigurationFile = Path.Combine(directory, "BootstrapperCore.config")
             });
-            applicationDomain.UnhandledException += Application_UnhandledException;
             try
             {
                 var factory = (BootstrapperApplicationFactory)applicationDomain.CreateInstanceAndUnwrap(
@@ -159,14 +158,6 @@ namespace Burn
                 AppDomain.Unload(applicationDomain);
             }
             return exitCode;
-        }
-
-        /// <summary>An exception that escapes the application ends Burn's process; here it ends the run.</summary>
-        private void Application_UnhandledException(object sender, UnhandledExceptionEventArgs e)
-        {
-            Exception exception = (Exception)e.ExceptionObject;
-            Write("Unhandled exception in the application: " + exception);
-            Quit(exception.HResult);
         }
 
         private static void SetField(object command, string name, object value)
