@@ -1443,7 +1443,7 @@ namespace EvteTo.ViewClient.ViewModels
                     vcFailed = true;
                     string caption = RenvivanClientProductName;
                     string runtimeName = "Renvivan-Internal VC140 release and debug x64 runtimes";
-                    MessageBox.Show(string.Format(Resources.VCRuntimeFailedToInstall, runtimeName), caption, MessageBoxButton.OK, MessageBoxImage.Warning);
+                    ShowVCRuntimeWarning(string.Format(Resources.VCRuntimeFailedToInstall, runtimeName), caption);
                 }
 
                 // A failed VC runtime package skips the cancel path below. The apply then
@@ -1469,6 +1469,13 @@ namespace EvteTo.ViewClient.ViewModels
                     RestartRequired = true;
                 }
             }
+        }
+
+        // The warning is kept out of Bootstrapper_ExecutePackageComplete so that the callback's
+        // cancel and restart bookkeeping runs where WPF can't be loaded (runs without a full UI).
+        private void ShowVCRuntimeWarning(string message, string caption)
+        {
+            MessageBox.Show(message, caption, MessageBoxButton.OK, MessageBoxImage.Warning);
         }
 
         private void Bootstrapper_ApplyComplete(object sender, ApplyCompleteEventArgs e)
