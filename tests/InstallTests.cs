@@ -352,19 +352,16 @@ namespace ViewClient.Tests
 
         internal static void RestartNow()
         {
-            ViewClientBA.InstallViewModel.RestartRequired = true;
             ViewClientBA.InstallViewModel.RebootPromptRebootCommand.Execute(null);
         }
 
         internal static void RestartLater()
         {
-            ViewClientBA.InstallViewModel.RestartRequired = true;
             ViewClientBA.InstallViewModel.RebootPromptCancelCommand.Execute(null);
         }
 
         internal static void Finish()
         {
-            ViewClientBA.InstallViewModel.RestartRequired = true;
             ViewClientBA.InstallViewModel.FinishCommand.Execute(null);
         }
 
@@ -373,9 +370,12 @@ namespace ViewClient.Tests
         {
             using (Machine machine = new Machine())
             {
+                // The package asks for a restart each time it runs: on the install, then on each repair.
+                machine.Bundle.Root.Add(new XElement("Package", new XAttribute("Id", "MediaEnginex64"), new XAttribute("ExitCode", 3010)));
+
                 Assert.Equal(Result.Restart, machine.Run("OnApplyComplete", RestartNow, "/quiet").Shutdown);
-                Assert.Equal(Result.Ok, machine.Run("OnApplyComplete", RestartLater, "/quiet").Shutdown);
-                Assert.Equal(Result.Restart, machine.Run("OnApplyComplete", Finish, "/quiet").Shutdown);
+                Assert.Equal(Result.Ok, machine.Run("OnApplyComplete", RestartLater, "/quiet", "/repair").Shutdown);
+                Assert.Equal(Result.Restart, machine.Run("OnApplyComplete", Finish, "/quiet", "/repair").Shutdown);
             }
         }
 
@@ -400,19 +400,15 @@ namespace ViewClient.Tests
             }
         }
 
-        internal static void NeedRestart()
-        {
-            ViewClientBA.InstallViewModel.RestartRequired = true;
-        }
-
         [Fact]
         public void ShutdownFollowsTheRestartSwitchesAndCleansUp()
         {
             using (Machine machine = new Machine())
             {
                 machine.Fresh().Write(Machine.UninstallKey + Machine.BundleId + ".RebootRequired", "Reason", "test");
+                machine.Bundle.Root.Add(new XElement("Package", new XAttribute("Id", "MediaEnginex64"), new XAttribute("ExitCode", 3010)));
 
-                Assert.Equal(Result.Ok, machine.Run("OnApplyComplete", NeedRestart, "/quiet", "/norestart").Shutdown);
+                Assert.Equal(Result.Ok, machine.Run("/quiet", "/norestart").Shutdown);
                 Assert.False(machine.Fresh().Exists(Machine.UninstallKey + Machine.BundleId + ".RebootRequired"));
                 Assert.Equal(Result.Restart, machine.Run("/quiet", "/forcerestart").Shutdown);
             }
