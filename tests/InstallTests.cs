@@ -184,6 +184,7 @@ namespace ViewClient.Tests
                 registry.Write(Machine.InstallerKey, "URL_FILTERING_ENABLED", "1");
                 registry.Write(Machine.InstallerKey, "ENABLE_UNC_REDIRECTION", "1");
                 registry.Write(@"SOFTWARE\EvteTo, Inc.\EvteTo VDM\Client\Installer\{OLD}", "INSTALLED_HTML5MMR_SUPPORT", "0");
+                registry.Write(@"SOFTWARE\EvteTo, Inc.\EvteTo VDM\Client\Installer\{OLD}", "Data", new byte[] { 1 });
 
                 RunResult run = machine.Run("/quiet");
 

@@ -27,18 +27,24 @@ namespace ViewClient.Tests
                 setup.Write(NewKey, "Version", "new");
                 setup.Write(NewKey + @"\Installer\{A}", "Value", "1");
                 setup.Write(NewKey + @"\Installer\{B}", "Value", "1");
+                setup.Write(NewKey + @"\Installer\{B}\Child", "Value", "1");
+                setup.Write(NewKey, "Binary", new byte[] { 1, 2 });
 
                 Probe probe = machine.Fresh();
                 Assert.Equal("legacy", probe.Call(() => Registry.ReadRegistryValueWithLegacy(RegistryHive.LocalMachine, NewKey, LegacyKey, "MRBroker")));
                 Assert.Equal("new", probe.Call(() => Registry.ReadRegistryValueWithLegacy(RegistryHive.LocalMachine, NewKey, LegacyKey, "Version")));
                 Assert.Null(probe.Call(() => Registry.ReadRegistryValue(RegistryHive.LocalMachine, RegistryView.Registry64, @"SOFTWARE\Missing", "Version")));
+                Assert.Equal("1\02", probe.Call(() => Registry.ReadRegistryValue(RegistryHive.LocalMachine, RegistryView.Registry64, NewKey, "Binary")));
                 Assert.Empty(probe.Call(() => Registry.GetSubKeyNames(RegistryHive.LocalMachine, RegistryView.Registry64, @"SOFTWARE\Missing")));
                 string[] subKeys = probe.Call(() => Registry.GetSubKeyNames(RegistryHive.LocalMachine, RegistryView.Registry64, NewKey + @"\Installer"));
                 Array.Sort(subKeys);
                 Assert.Equal(new[] { "{a}", "{b}" }, subKeys);
-                // A missing key is nothing to delete, but a missing value in an existing key is an error.
+                // A missing key or value is nothing to delete; a key goes with its child keys.
                 Assert.True(probe.Call(() => Registry.DeleteRegistryValue(RegistryHive.LocalMachine, RegistryView.Registry64, @"SOFTWARE\Missing", "Version")));
-                Assert.False(probe.Call(() => Registry.DeleteRegistryValue(RegistryHive.LocalMachine, RegistryView.Registry64, NewKey, "Missing")));
+                Assert.True(probe.Call(() => Registry.DeleteRegistryValue(RegistryHive.LocalMachine, RegistryView.Registry64, NewKey, "Missing")));
+                Assert.True(probe.Call(() => Registry.DeleteRegistryKey(RegistryHive.LocalMachine, RegistryView.Registry64, NewKey + @"\Installer", "{B}")));
+                Assert.False(probe.Exists(NewKey + @"\Installer\{B}"));
+                Assert.True(probe.Call(() => Registry.DeleteRegistryKey(RegistryHive.LocalMachine, RegistryView.Registry64, NewKey + @"\Installer", "{B}")));
             }
         }
 

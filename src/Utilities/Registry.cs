@@ -1,6 +1,7 @@
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace EvteTo.ViewClient.Utilities {
    class Registry {
@@ -26,9 +27,10 @@ namespace EvteTo.ViewClient.Utilities {
             // null, so both fall through to the final null. REG_EXPAND_SZ values come back with
             // environment variables already expanded.
             RegistryKey baseRegistryKey = RegistryKey.OpenBaseKey(hive, view);
-            RegistryKey registryKey = baseRegistryKey.OpenSubKey(key);
-            if (registryKey != null) {
-               return registryKey.GetValue(name);
+            using (RegistryKey registryKey = baseRegistryKey.OpenSubKey(key)) {
+               if (registryKey != null) {
+                  return registryKey.GetValue(name);
+               }
             }
          }
          catch (ArgumentException) {
@@ -60,8 +62,9 @@ namespace EvteTo.ViewClient.Utilities {
 
          if (value != null) {
             if (value is Array) {
-               // A REG_MULTI_SZ value of {"a", "b"} becomes "a\0b".
-               return String.Join("\0", (String[])value);
+               // A REG_MULTI_SZ value of {"a", "b"} becomes "a\0b"; a REG_BINARY value of {1, 2}
+               // becomes "1\02".
+               return String.Join("\0", ((Array)value).Cast<object>());
             } else {
                // Numeric kinds come back as decimal text, e.g. a DWORD of 5 becomes "5".
                return value.ToString();
@@ -118,10 +121,11 @@ namespace EvteTo.ViewClient.Utilities {
             // CreateSubKey creates any missing part of the path and opens it writable, so a
             // missing key is created rather than reported. SetValue infers the registry kind from
             // the value's runtime type.
-            RegistryKey registryKey = baseRegistryKey.CreateSubKey(key);
-            if (registryKey != null) {
-               registryKey.SetValue(name, value);
-               return true;
+            using (RegistryKey registryKey = baseRegistryKey.CreateSubKey(key)) {
+               if (registryKey != null) {
+                  registryKey.SetValue(name, value);
+                  return true;
+               }
             }
          }
          catch (ArgumentException) {
@@ -157,11 +161,11 @@ namespace EvteTo.ViewClient.Utilities {
          try {
             RegistryKey baseRegistryKey = RegistryKey.OpenBaseKey(hive, view);
             // A missing key skips the delete and still returns true.
-            RegistryKey registryKey = baseRegistryKey.OpenSubKey(key, WRITE_ACCESS);
-            if (registryKey != null) {
-               // DeleteValue(name) raises ArgumentException when the value is absent. That case is
-               // logged as an invalid argument and returns false.
-               registryKey.DeleteValue(name);
+            using (RegistryKey registryKey = baseRegistryKey.OpenSubKey(key, WRITE_ACCESS)) {
+               if (registryKey != null) {
+                  // An absent value is nothing to delete and also returns true.
+                  registryKey.DeleteValue(name, false);
+               }
             }
          }
          catch (ArgumentException) {
@@ -196,12 +200,12 @@ namespace EvteTo.ViewClient.Utilities {
          try {
             RegistryKey baseRegistryKey = RegistryKey.OpenBaseKey(hive, view);
             // A missing parent skips the delete and returns true.
-            RegistryKey registryKey = baseRegistryKey.OpenSubKey(keyParent, WRITE_ACCESS);
-            if (registryKey != null) {
-               // Only a subkey with no child keys is removed. One with children raises
-               // InvalidOperationException, which is logged by the general handler and returns
-               // false. A missing subkey under an existing parent raises ArgumentException.
-               registryKey.DeleteSubKey(key);
+            using (RegistryKey registryKey = baseRegistryKey.OpenSubKey(keyParent, WRITE_ACCESS)) {
+               if (registryKey != null) {
+                  // The subkey goes with all its child keys. A missing subkey under an existing
+                  // parent is nothing to delete and also returns true.
+                  registryKey.DeleteSubKeyTree(key, false);
+               }
             }
          }
          catch (ArgumentException) {
@@ -232,7 +236,9 @@ namespace EvteTo.ViewClient.Utilities {
          try {
             // The key is opened read-only. A key the process cannot read yields false, the same as
             // a missing key.
-            return RegistryKey.OpenBaseKey(hive, view).OpenSubKey(key) != null;
+            using (RegistryKey registryKey = RegistryKey.OpenBaseKey(hive, view).OpenSubKey(key)) {
+               return registryKey != null;
+            }
          }
          catch (ArgumentException) {
             ViewClientBA.LogMessage("ERROR: invalid argument.", ViewClientBA.GetMethodName());
@@ -253,11 +259,12 @@ namespace EvteTo.ViewClient.Utilities {
       public static string[] GetSubKeyNames(RegistryHive hive, RegistryView view, string key) {
          string[] subkeyNames = { };
          try {
-            RegistryKey openSubKey = RegistryKey.OpenBaseKey(hive, view).OpenSubKey(key);
-            if (null != openSubKey) {
-               // A missing key and every caught failure both return the empty array, so callers
-               // cannot tell them apart.
-               return openSubKey.GetSubKeyNames();
+            using (RegistryKey openSubKey = RegistryKey.OpenBaseKey(hive, view).OpenSubKey(key)) {
+               if (null != openSubKey) {
+                  // A missing key and every caught failure both return the empty array, so callers
+                  // cannot tell them apart.
+                  return openSubKey.GetSubKeyNames();
+               }
             }
          }
          catch (ArgumentException) {
@@ -277,23 +284,24 @@ namespace EvteTo.ViewClient.Utilities {
          Dictionary<string, string> outList) {
          try {
             // A missing key leaves outList untouched and still returns true.
-            RegistryKey openSubKey = RegistryKey.OpenBaseKey(hive, view).OpenSubKey(key);
-            if (null != openSubKey) {
-               string[] valueNames = openSubKey.GetValueNames();
-               foreach (string valueName in valueNames) {
-                  object value = openSubKey.GetValue(valueName);
-                  // A null value is stored as an empty string, and the unnamed default value
-                  // appears under the name "".
-                  string valueString = "";
-                  if (null != value) {
-                     if (value is Array)
-                        valueString = String.Join("\0", (String[])value);
-                     else
-                        valueString = value.ToString();
+            using (RegistryKey openSubKey = RegistryKey.OpenBaseKey(hive, view).OpenSubKey(key)) {
+               if (null != openSubKey) {
+                  string[] valueNames = openSubKey.GetValueNames();
+                  foreach (string valueName in valueNames) {
+                     object value = openSubKey.GetValue(valueName);
+                     // A null value is stored as an empty string, and the unnamed default value
+                     // appears under the name "".
+                     string valueString = "";
+                     if (null != value) {
+                        if (value is Array)
+                           valueString = String.Join("\0", ((Array)value).Cast<object>());
+                        else
+                           valueString = value.ToString();
+                     }
+                     // Entries are appended to outList. A name already present raises
+                     // ArgumentException, which returns false with the earlier entries left in place.
+                     outList.Add(valueName, valueString);
                   }
-                  // Entries are appended to outList. A name already present raises
-                  // ArgumentException, which returns false with the earlier entries left in place.
-                  outList.Add(valueName, valueString);
                }
             }
             return true;
