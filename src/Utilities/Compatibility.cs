@@ -147,7 +147,7 @@ namespace EvteTo.ViewClient.Utilities
                     viewAgentVersion = Registry.ReadRegistryValue(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32, VDM_REG_KEY,
                         "ProductVersion");
                 }
-                if (viewAgentVersion.Trim().StartsWith("7.1."))
+                if (viewAgentVersion != null && viewAgentVersion.Trim().StartsWith("7.1."))
                 {
                     return true;
                 }
@@ -156,8 +156,9 @@ namespace EvteTo.ViewClient.Utilities
         }
 
         /// <summary>
-        /// True when the version's first three characters parse below 4.7, e.g. "4.6.2" gives true
-        /// and "5.0.0" gives false. Null, empty or unparsable input gives false.
+        /// True when the version's first three characters (all of a shorter one) parse below 4.7,
+        /// e.g. "4.6.2" gives true and "5.0.0" gives false. Null, empty or unparsable input gives
+        /// false.
         /// </summary>
         public static bool IncompatibleWithOldClient(string version)
         {
@@ -166,7 +167,7 @@ namespace EvteTo.ViewClient.Utilities
                 return false;
             }
 
-            version = version.Substring(0, 3);
+            version = version.Substring(0, Math.Min(3, version.Length));
             float ver;
             if ((float.TryParse(version, NumberStyles.Float, CultureInfo.InvariantCulture, out ver)) && (ver < MIN_VERSION_FOR_SECURE_BOOT_URL_REDIRECTION))
                 return true;

@@ -15,19 +15,20 @@ namespace EvteTo.ViewClient.Utilities
             var reg_Key_32 = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, RegistryView.Registry32);
             // The 32-bit view is tried first. The 64-bit view is used only when the key is absent
             // there.
-            RegistryKey key = (reg_Key_32.OpenSubKey(FIPS_reg_key) ?? RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(FIPS_reg_key));
-
-            if (key == null)
+            using (RegistryKey key = (reg_Key_32.OpenSubKey(FIPS_reg_key) ?? RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(FIPS_reg_key)))
             {
+                if (key == null)
+                {
+                    return false;
+                }
+
+                if (Convert.ToInt32(key.GetValue("Enabled")) == 1)
+                {
+                    return true;
+                }
+
                 return false;
             }
-
-            if (Convert.ToInt32(key.GetValue("Enabled")) == 1)
-            {
-                return true;
-            }
-            
-            return false;
         }
     }
 }
