@@ -1063,15 +1063,20 @@ namespace EvteTo.ViewClient.ViewModels
                         RedirectStandardOutput = true,
                         WindowStyle = ProcessWindowStyle.Hidden
                     };
-                    Process process = Process.Start(startInfo);
-                    string stdout = process.StandardOutput.ReadToEnd();
-                    // WaitForExit is called only after stdout has been fully read. Reading first
-                    // avoids a deadlock on a full output pipe, but a process that never closes
-                    // stdout will block ReadToEnd before the 5 second limit applies.
-                    if (!process.WaitForExit(5000))
+                    string stdout;
+                    using (Process process = Process.Start(startInfo))
                     {
-                        ViewClientBA.LogMessage(dotnet + " " + arguments + " took longer than 5 seconds", ViewClientBA.GetMethodName());
-                        return;
+                        stdout = process.StandardOutput.ReadToEnd();
+                        // WaitForExit is called only after stdout has been fully read. Reading first
+                        // avoids a deadlock on a full output pipe, but a process that never closes
+                        // stdout will block ReadToEnd before the 5 second limit applies. One still
+                        // running after the limit is ended.
+                        if (!process.WaitForExit(5000))
+                        {
+                            process.Kill();
+                            ViewClientBA.LogMessage(dotnet + " " + arguments + " took longer than 5 seconds", ViewClientBA.GetMethodName());
+                            return;
+                        }
                     }
 
                     // Empty result could mean 'dotnet.exe' returned something wrong or failed.
@@ -1496,6 +1501,7 @@ namespace EvteTo.ViewClient.ViewModels
                     // blocks until the repair process exits, so the final state is set only after
                     // the repair is done.
                     string bundleCachePath = key.GetValue("BundleCachePath").ToString();
+                    key.Close();
                     Process p = new Process()
                     {
                         StartInfo =
@@ -1572,6 +1578,10 @@ namespace EvteTo.ViewClient.ViewModels
                     // ServiceController throws InvalidOperationException when the service does not
                     // exist, which happens when the feature was not installed.
                     ViewClientBA.LogMessage(ex.Message + " (feature not selected or fail to install)", ViewClientBA.GetMethodName());
+                }
+                finally
+                {
+                    hznprotectCtrl.Dispose();
                 }
             }
             // The engine status becomes the process result. A restart-finish screen is shown only
@@ -1726,9 +1736,15 @@ namespace EvteTo.ViewClient.ViewModels
         private void Bootstrapper_LaunchApprovedExeComplete(object sender, LaunchApprovedExeCompleteArgs e)
         {
             // Waits for the launched program to exit before showing the final screen.
-            // GetProcessById throws if that process has already exited.
-            Process installerProcess = Process.GetProcessById(e.ProcessId);
-            installerProcess.WaitForExit();
+            try
+            {
+                Process installerProcess = Process.GetProcessById(e.ProcessId);
+                installerProcess.WaitForExit();
+            }
+            catch (ArgumentException)
+            {
+                // GetProcessById throws when the program has already exited: nothing to wait for.
+            }
 
             if (RestartRequired && (Display.Full == ViewClientBA.Model.Command.Display))
             {
@@ -1766,7 +1782,7 @@ namespace EvteTo.ViewClient.ViewModels
             {
                 Registry.DeleteRegistryKey(RegistryHive.LocalMachine, RegistryView.Default, RenvivanInstallerRegPath,
                     ViewClientBA.Model.WixBundleProviderKey);
-                Registry.DeleteRegistryKey(RegistryHive.LocalMachine, RegistryView.Default, RenvivanInstallerRegPath,
+                Registry.DeleteRegistryKey(RegistryHive.LocalMachine, RegistryView.Default, EvteToInstallerRegPath,
                     ViewClientBA.Model.WixBundleProviderKey);
             }
         }
