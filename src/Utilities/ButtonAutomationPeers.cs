@@ -55,7 +55,7 @@ namespace EvteTo.ViewClient.Utilities
 
     /// <summary>
     /// Reports the button in the control and content views, and reports its children, only while
-    /// its Visibility is Visible.
+    /// it is visible (IsVisible, so a hidden parent hides it too, as IsVisibleChanged reports).
     /// </summary>
     class ThisButtonAutomationPeer : System.Windows.Automation.Peers.ButtonAutomationPeer
     {
@@ -70,13 +70,13 @@ namespace EvteTo.ViewClient.Utilities
             // the tree. In the validation tool, the elements that we want to include
             // in the tree are Document, Button, Text and CheckBox
 
-            return this.Owner.Visibility == Visibility.Visible;
+            return this.Owner.IsVisible;
         }
 
         protected override bool IsContentElementCore()
         {
             // See IsControlElementCore for description of the "true" condition
-            return this.Owner.Visibility == Visibility.Visible;
+            return this.Owner.IsVisible;
         }
 
         protected override List<System.Windows.Automation.Peers.AutomationPeer> GetChildrenCore()
@@ -84,7 +84,7 @@ namespace EvteTo.ViewClient.Utilities
             // A visible button reports the children of the base peer; a button
             // that is not visible reports no children at all
 
-            if (this.Owner.Visibility == System.Windows.Visibility.Visible)
+            if (this.Owner.IsVisible)
             {
                 return base.GetChildrenCore();
             }

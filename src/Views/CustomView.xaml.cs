@@ -121,6 +121,7 @@ namespace EvteTo.ViewClient.Views
             {
                 viewmodel.INSTALLDIR = folderBrowserDialog.SelectedPath;
             }
+            folderBrowserDialog.Dispose();
         }
     }
 }

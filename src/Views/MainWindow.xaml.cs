@@ -105,7 +105,11 @@ namespace EvteTo.ViewClient.Views
         }
         private void DragRectangle_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            DragMove();
+            // DragMove throws unless the left button is down, so other buttons move nothing.
+            if (e.LeftButton == MouseButtonState.Pressed)
+            {
+                DragMove();
+            }
         }
     }
 }
