@@ -17,7 +17,6 @@ using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 using Registry = EvteTo.ViewClient.Utilities.Registry;
-using ProductInstallationCollection = System.Collections.Generic.IEnumerable<Microsoft.Deployment.WindowsInstaller.ProductInstallation>;
 
 namespace EvteTo.ViewClient.ViewModels
 {
@@ -285,7 +284,7 @@ namespace EvteTo.ViewClient.ViewModels
             string[] array = wswcUpgradeCodes;
             foreach (string upgradeCode in array)
             {
-                ProductInstallationCollection relatedProducts = ProductInstallation.GetRelatedProducts(upgradeCode);
+                IEnumerable<ProductInstallation> relatedProducts = ProductInstallation.GetRelatedProducts(upgradeCode);
                 foreach (ProductInstallation relatedProduct in relatedProducts)
                 {
                     if (relatedProduct.ProductName == WswcProductName)
@@ -302,7 +301,7 @@ namespace EvteTo.ViewClient.ViewModels
 
         private void SetUpgradeForClient()
         {
-            ProductInstallationCollection relatedProducts = ProductInstallation.GetRelatedProducts("{5BCBA8F7-2FC0-417E-9574-2C2AC26AB7CE}");
+            IEnumerable<ProductInstallation> relatedProducts = ProductInstallation.GetRelatedProducts("{5BCBA8F7-2FC0-417E-9574-2C2AC26AB7CE}");
             foreach (ProductInstallation relatedProduct in relatedProducts)
             {
                 ViewClientBA.LogMessage("Related Product: " + relatedProduct.ProductName, ViewClientBA.GetMethodName());
@@ -367,7 +366,7 @@ namespace EvteTo.ViewClient.ViewModels
         private void PopulateExistingConfiguration()
         {
             string stringValue;
-            ProductInstallationCollection relatedProducts = ProductInstallation.GetRelatedProducts("{5BCBA8F7-2FC0-417E-9574-2C2AC26AB7CE}");
+            IEnumerable<ProductInstallation> relatedProducts = ProductInstallation.GetRelatedProducts("{5BCBA8F7-2FC0-417E-9574-2C2AC26AB7CE}");
             foreach (ProductInstallation relatedProduct in relatedProducts)
             {
                 if (relatedProduct.ProductName == EvteToClientProductName || relatedProduct.ProductName == RenvivanClientProductName)
