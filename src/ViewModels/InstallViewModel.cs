@@ -301,7 +301,7 @@ namespace EvteTo.ViewClient.ViewModels
 
         private void SetUpgradeForClient()
         {
-            IEnumerable<ProductInstallation> relatedProducts = ProductInstallation.GetRelatedProducts("{5BCBA8F7-2FC0-417E-9574-2C2AC26AB7CE}");
+            IEnumerable<ProductInstallation> relatedProducts = ProductInstallation.GetRelatedProducts(ClientUpgradeCode);
             foreach (ProductInstallation relatedProduct in relatedProducts)
             {
                 ViewClientBA.LogMessage("Related Product: " + relatedProduct.ProductName, ViewClientBA.GetMethodName());
@@ -366,7 +366,7 @@ namespace EvteTo.ViewClient.ViewModels
         private void PopulateExistingConfiguration()
         {
             string stringValue;
-            IEnumerable<ProductInstallation> relatedProducts = ProductInstallation.GetRelatedProducts("{5BCBA8F7-2FC0-417E-9574-2C2AC26AB7CE}");
+            IEnumerable<ProductInstallation> relatedProducts = ProductInstallation.GetRelatedProducts(ClientUpgradeCode);
             foreach (ProductInstallation relatedProduct in relatedProducts)
             {
                 if (relatedProduct.ProductName == EvteToClientProductName || relatedProduct.ProductName == RenvivanClientProductName)
@@ -463,7 +463,7 @@ namespace EvteTo.ViewClient.ViewModels
             }
             if (FIPSAvailable)
             {
-                stringValue = Registry.ReadRegistryValueWithLegacy(RegistryHive.LocalMachine, "SOFTWARE\\Renvivan\\Horizon\\Client\\Installer", "SOFTWARE\\EvteTo, Inc.\\EvteTo VDM\\Client\\Installer", "VDM_FIPS_ENABLED");
+                stringValue = Registry.ReadRegistryValueWithLegacy(RegistryHive.LocalMachine, RenvivanInstallerRegPath, EvteToInstallerRegPath, "VDM_FIPS_ENABLED");
                 if (stringValue != null)
                 {
                     ViewClientBA.LogMessage("VDM_FIPS_ENABLED = " + stringValue, ViewClientBA.GetMethodName());
@@ -478,7 +478,7 @@ namespace EvteTo.ViewClient.ViewModels
                 }
             }
             // check installer property if URLRedirection feature was installed on this machine.
-            stringValue = Registry.ReadRegistryValueWithLegacy(RegistryHive.LocalMachine, "SOFTWARE\\Renvivan\\Horizon\\Client\\Installer", "SOFTWARE\\EvteTo, Inc.\\EvteTo VDM\\Client\\Installer", "URL_FILTERING_ENABLED");
+            stringValue = Registry.ReadRegistryValueWithLegacy(RegistryHive.LocalMachine, RenvivanInstallerRegPath, EvteToInstallerRegPath, "URL_FILTERING_ENABLED");
             if (stringValue != null)
             {
                 // URL redirection is offered only when an earlier install enabled it. A value
@@ -514,10 +514,10 @@ namespace EvteTo.ViewClient.ViewModels
                 }
             }
             // check installer property if UNCRedirection feature was installed on this machine.
-            stringValue = Registry.ReadRegistryValue(RegistryHive.LocalMachine, RegistryView.Registry32, "SOFTWARE\\Renvivan\\Horizon\\Client\\Installer", "ENABLE_UNC_REDIRECTION");
+            stringValue = Registry.ReadRegistryValue(RegistryHive.LocalMachine, RegistryView.Registry32, RenvivanInstallerRegPath, "ENABLE_UNC_REDIRECTION");
             if (stringValue == null)
             {
-                stringValue = Registry.ReadRegistryValue(RegistryHive.LocalMachine, RegistryView.Registry32, "SOFTWARE\\EvteTo, Inc.\\EvteTo VDM\\Client\\Installer", "ENABLE_UNC_REDIRECTION");
+                stringValue = Registry.ReadRegistryValue(RegistryHive.LocalMachine, RegistryView.Registry32, EvteToInstallerRegPath, "ENABLE_UNC_REDIRECTION");
             }
             if (stringValue != null)
             {
@@ -567,10 +567,10 @@ namespace EvteTo.ViewClient.ViewModels
                 PreviousClientVersion = stringValue;
             }
 
-            stringValue = Registry.ReadRegistryValue(RegistryHive.LocalMachine, RegistryView.Default, "SOFTWARE\\Renvivan\\Horizon\\Client\\Installer", InstalledHTML5MMRSupportRegValue);
+            stringValue = Registry.ReadRegistryValue(RegistryHive.LocalMachine, RegistryView.Default, RenvivanInstallerRegPath, InstalledHTML5MMRSupportRegValue);
             if (stringValue == null)
             {
-                stringValue = Registry.ReadRegistryValue(RegistryHive.LocalMachine, RegistryView.Default, "SOFTWARE\\EvteTo, Inc.\\EvteTo VDM\\Client\\Installer", InstalledHTML5MMRSupportRegValue);
+                stringValue = Registry.ReadRegistryValue(RegistryHive.LocalMachine, RegistryView.Default, EvteToInstallerRegPath, InstalledHTML5MMRSupportRegValue);
             }
             if (stringValue != null)
             {
@@ -588,8 +588,8 @@ namespace EvteTo.ViewClient.ViewModels
                 // When the flag is absent at the top level, the per-bundle subkeys under the
                 // legacy installer key are searched. The first subkey holding the value decides,
                 // in whatever order the subkeys are enumerated.
-                const string EvteToInstallerBaseRegPath = "SOFTWARE\\EvteTo, Inc.\\EvteTo VDM\\Client\\Installer\\";
-                string[] SubKeyNames = Registry.GetSubKeyNames(RegistryHive.LocalMachine, RegistryView.Registry64, "SOFTWARE\\EvteTo, Inc.\\EvteTo VDM\\Client\\Installer");
+                const string EvteToInstallerBaseRegPath = EvteToInstallerRegPath + "\\";
+                string[] SubKeyNames = Registry.GetSubKeyNames(RegistryHive.LocalMachine, RegistryView.Registry64, EvteToInstallerRegPath);
                 foreach (string subKey in SubKeyNames)
                 {
                     Dictionary<string, string> subKeys = new Dictionary<string, string>();
@@ -792,7 +792,7 @@ namespace EvteTo.ViewClient.ViewModels
                                         break;
                                     case "DEEMAGENT":
                                         installDeemAgent = false;
-                                        ViewClientBA.Model.Bootstrapper.Engine.StringVariables["INSTALL_DEEM_AGENT"] = "0";
+                                        ViewClientBA.Model.Bootstrapper.Engine.StringVariables[Model.INSTALL_DEEM_AGENT] = "0";
                                         break;
                                     default:
                                         ViewClientBA.LogMessage("Unrecognized feature \"" + categories[i] + "\"", ViewClientBA.GetMethodName());
@@ -1021,7 +1021,7 @@ namespace EvteTo.ViewClient.ViewModels
                     // FinalResult is set even with a full UI so the downgrade code is reported.
                     // Only non-full display modes cancel detection here; with a full UI the state
                     // stays as detected.
-                    ViewClientBA.Model.FinalResult = 1638;
+                    ViewClientBA.Model.FinalResult = Model.ERROR_PRODUCT_VERSION;
                     if (Display.Full != ViewClientBA.Model.Command.Display)
                     {
                         State = InstallState.Cancelled;
