@@ -18,7 +18,7 @@ namespace EvteTo.ViewClient.Utilities
         /// Compared against only the first three characters of a version parsed as a float, e.g.
         /// "4.6.1" gives 4.6.
         /// </summary>
-        private const float MIN_VERSION_FOR_SECURE_BOOT_URL_REDIRECTION = (float)4.7;
+        private const float MIN_VERSION_FOR_SECURE_BOOT_URL_REDIRECTION = 4.7f;
         // https://learn.microsoft.com/en-us/windows/win32/api/winnt/ns-winnt-osversioninfoexa
         private const byte VER_NT_WORKSTATION = 0x0000001;
         private const byte VER_NT_DOMAIN_CONTROLLER = 0x0000002;
@@ -274,7 +274,7 @@ namespace EvteTo.ViewClient.Utilities
             get
             {
                 var arch = OSArchitecture;
-                return arch != Architecture.X86 && (ushort)arch != IMAGE_FILE_MACHINE_UNKNOWN;
+                return arch != Architecture.X86 && arch != Architecture.UNKNOWN;
             }
         }
 

@@ -226,7 +226,7 @@ namespace EvteTo.ViewClient.ViewModels
 
         public void SetupBootstrapperApplicationEventHandlers()
         {
-            BootstrapperApplication baRef = ViewClientBA.Model.Bootstrapper as BootstrapperApplication;
+            BootstrapperApplication baRef = ViewClientBA.Model.Bootstrapper;
             baRef.DetectBegin += Bootstrapper_DetectBegin;
             baRef.DetectRelatedBundle += Bootstrapper_DetectRelatedBundle;
             baRef.DetectPackageBegin += Bootstrapper_DetectPackageBegin;
@@ -652,7 +652,7 @@ namespace EvteTo.ViewClient.ViewModels
                     case "/X":
                     case "/EXTRACT":
                         ViewClientBA.LogMessage("Extracting bundle contents", ViewClientBA.GetMethodName());
-                        ExtractFiles.Extract(ViewClientBA.Model.Bootstrapper as BootstrapperApplication);
+                        ExtractFiles.Extract(ViewClientBA.Model.Bootstrapper);
                         Extracting = true;
                         break;
                     case "INSTALLDIR":
