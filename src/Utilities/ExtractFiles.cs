@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using System.Diagnostics;
 using System.IO;
-using ex = System.Exception;
 using Microsoft.Tools.WindowsInstallerXml;
 
 namespace EvteTo.ViewClient.Utilities
@@ -33,11 +32,11 @@ namespace EvteTo.ViewClient.Utilities
                 // extract
                 unbinder.Unbind(uri, OutputType.Bundle, tempPath);
 
-                ViewClientBA.LogMessage("Extracting packages to: " + tempPath.ToString(), ViewClientBA.GetMethodName());
+                ViewClientBA.LogMessage("Extracting packages to: " + tempPath, ViewClientBA.GetMethodName());
                 // Starting a folder path opens it in the shell's file browser.
                 Process.Start(tempPath + @"\" + "AttachedContainer");
             }
-            catch (ex e)
+            catch (Exception e)
             {
                 ViewClientBA.LogMessage("ERROR: " + e.ToString(), ViewClientBA.GetMethodName());
                 return;

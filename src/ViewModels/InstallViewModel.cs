@@ -47,7 +47,7 @@ namespace EvteTo.ViewClient.ViewModels
 
         private const int DISABLE_FEATURE = 0;
 
-        private static readonly string[] wswcUpgradeCodes = new string[7]
+        private static readonly string[] wswcUpgradeCodes = new string[]
         {
             "{EEE31E96-60D9-11E2-B8EA-7AC56088709B}",
             "{B0377CD4-2766-49BF-ADDE-A007433C179D}",
@@ -281,8 +281,7 @@ namespace EvteTo.ViewClient.ViewModels
         /// </summary>
         private bool SetUpgradeForWswc()
         {
-            string[] array = wswcUpgradeCodes;
-            foreach (string upgradeCode in array)
+            foreach (string upgradeCode in wswcUpgradeCodes)
             {
                 IEnumerable<ProductInstallation> relatedProducts = ProductInstallation.GetRelatedProducts(upgradeCode);
                 foreach (ProductInstallation relatedProduct in relatedProducts)
@@ -597,7 +596,7 @@ namespace EvteTo.ViewClient.ViewModels
                     {
                         if (subKeys.ContainsKey(InstalledHTML5MMRSupportRegValue))
                         {
-                            HTML5MMRSelected = "1" == subKeys[InstalledHTML5MMRSupportRegValue] ? true : false;
+                            HTML5MMRSelected = "1" == subKeys[InstalledHTML5MMRSupportRegValue];
                             ViewClientBA.LogMessage(InstalledHTML5MMRSupportRegValue + " found in " + EvteToInstallerBaseRegPath + subKey + ", HTML5 MMR will be " + (HTML5MMRSelected ? "selected" : "unselected"), ViewClientBA.GetMethodName());
                             break;
                         }
@@ -636,10 +635,7 @@ namespace EvteTo.ViewClient.ViewModels
 
         private void ParseCommandLine()
         {
-            Command command = ViewClientBA.Model.Command;
-            string[] arguments = command.GetCommandLineArgs();
-            string[] array = arguments;
-            foreach (string argument in array)
+            foreach (string argument in ViewClientBA.Model.Command.GetCommandLineArgs())
             {
                 // Arguments are split at the first '=' only, so values may contain '='. An
                 // argument without '=' produces a one-element array; for value-taking names,
@@ -663,7 +659,7 @@ namespace EvteTo.ViewClient.ViewModels
                             string dir = splittedArgument[1].Trim('"');
                             if (!string.IsNullOrEmpty(dir))
                             {
-                                INSTALLDIR = splittedArgument[1].Trim('"');
+                                INSTALLDIR = dir;
                                 isInstallDirByCLI = true;
                             }
                             break;

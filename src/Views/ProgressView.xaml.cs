@@ -12,8 +12,6 @@ namespace EvteTo.ViewClient.Views
         public ProgressView()
         {
             InitializeComponent();
-            // The view is not yet in a window during construction, so this is usually null.
-            var window = Window.GetWindow(this);
             Utilities.UIElementExtensions.SetAutomationPeerFocus(messageTextBlock);
 
             // Subscribing only while visible keeps hidden progress views from grabbing focus and
