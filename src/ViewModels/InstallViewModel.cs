@@ -588,15 +588,15 @@ namespace EvteTo.ViewClient.ViewModels
                 // legacy installer key are searched. The first subkey holding the value decides,
                 // in whatever order the subkeys are enumerated.
                 const string EvteToInstallerBaseRegPath = EvteToInstallerRegPath + "\\";
-                string[] SubKeyNames = Registry.GetSubKeyNames(RegistryHive.LocalMachine, RegistryView.Registry64, EvteToInstallerRegPath);
-                foreach (string subKey in SubKeyNames)
+                string[] subKeyNames = Registry.GetSubKeyNames(RegistryHive.LocalMachine, RegistryView.Registry64, EvteToInstallerRegPath);
+                foreach (string subKey in subKeyNames)
                 {
-                    Dictionary<string, string> subKeys = new Dictionary<string, string>();
-                    if (Registry.GetAllKeyValues(RegistryHive.LocalMachine, RegistryView.Registry64, EvteToInstallerBaseRegPath + subKey, subKeys))
+                    Dictionary<string, string> subKeyValues = new Dictionary<string, string>();
+                    if (Registry.GetAllKeyValues(RegistryHive.LocalMachine, RegistryView.Registry64, EvteToInstallerBaseRegPath + subKey, subKeyValues))
                     {
-                        if (subKeys.ContainsKey(InstalledHTML5MMRSupportRegValue))
+                        if (subKeyValues.ContainsKey(InstalledHTML5MMRSupportRegValue))
                         {
-                            HTML5MMRSelected = "1" == subKeys[InstalledHTML5MMRSupportRegValue];
+                            HTML5MMRSelected = "1" == subKeyValues[InstalledHTML5MMRSupportRegValue];
                             ViewClientBA.LogMessage(InstalledHTML5MMRSupportRegValue + " found in " + EvteToInstallerBaseRegPath + subKey + ", HTML5 MMR will be " + (HTML5MMRSelected ? "selected" : "unselected"), ViewClientBA.GetMethodName());
                             break;
                         }
@@ -1486,9 +1486,9 @@ namespace EvteTo.ViewClient.ViewModels
             if (State == InstallState.Cancelled && upgrade)
             {
                 Message = Resources.Repairing;
-                string keyPath1 = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + relatedBundleId;
-                RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(keyPath1)
-                                ?? RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(keyPath1);
+                string uninstallKeyPath = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + relatedBundleId;
+                RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(uninstallKeyPath)
+                                ?? RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(uninstallKeyPath);
                 if (key != null)
                 {
                     ViewClientBA.LogMessage("Repairing bundle " + relatedBundleId, ViewClientBA.GetMethodName());
@@ -1514,13 +1514,13 @@ namespace EvteTo.ViewClient.ViewModels
             // Opening the vmwprotect device only probes whether an older driver is still loaded;
             // the handle is closed at once. The flags ask for read/write access with shared
             // read/write and open-existing only, so no device is ever created here.
-            SafeFileHandle fileHandle1 = PInvoke.CreateFile("\\\\.\\Global\\vmwprotect", 3221225472u, 3u, IntPtr.Zero, 3u, 128, IntPtr.Zero);
+            SafeFileHandle vmwprotectHandle = PInvoke.CreateFile("\\\\.\\Global\\vmwprotect", 0xC0000000u, 3u, IntPtr.Zero, 3u, 128, IntPtr.Zero);
             // The last Win32 error must be captured right after CreateFile, before any other call
             // can overwrite it.
             int lastError = Marshal.GetLastWin32Error();
-            if (!fileHandle1.IsInvalid)
+            if (!vmwprotectHandle.IsInvalid)
             {
-                fileHandle1.Close();
+                vmwprotectHandle.Close();
             }
             // Error 2 (file not found) means no old driver device exists, so nothing is added. Any
             // other result, including a successful open (error 0), means an old driver may still
@@ -1562,9 +1562,9 @@ namespace EvteTo.ViewClient.ViewModels
                         {
                             hznprotectCtrl.Start();
                         }
-                        catch (InvalidOperationException outex)
+                        catch (InvalidOperationException startException)
                         {
-                            ViewClientBA.LogMessage("Failed to start hznprotect with error: " + outex.Message, ViewClientBA.GetMethodName());
+                            ViewClientBA.LogMessage("Failed to start hznprotect with error: " + startException.Message, ViewClientBA.GetMethodName());
                         }
                     }
                 }
